@@ -43,6 +43,15 @@ namespace UnityEngine
             else obj.destroyed = true;
         }
 
+        // Every component of type T on an active object.
+        public static T[] FindObjectsOfType<T>() where T : Component
+        {
+            var found = new List<T>();
+            foreach (GameObject go in EngineLoop.objects)
+                if (go.activeInHierarchy) foreach (Component c in go.components) if (c is T t) found.Add(t);
+            return found.ToArray();
+        }
+
         // Clones the whole hierarchy and every component's fields. References to objects inside
         // the original, alone or in arrays, point at their clones.
         public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays)

@@ -127,7 +127,9 @@ public class Character : MonoBehaviour
             }
             local.y = DeckHeight(m_ship);
             transform.position = m_ship.transform.TransformPoint(local);
-            body.linearVelocity = m_ship.GetComponent<Rigidbody>().linearVelocity + move;
+            Rigidbody hull = m_ship.GetComponent<Rigidbody>();
+            body.linearVelocity = hull.linearVelocity + move
+                + Vector3.Cross(hull.angularVelocity, transform.position - m_ship.transform.position);
         }
         else
         {

@@ -126,7 +126,7 @@ namespace UnityEngine
         public LightShadows shadows;
     }
 
-    public enum AudioType { UNKNOWN = 0, MPEG = 13, OGGVORBIS = 14, WAV = 20 }
+    public enum AudioType { MPEG = 13, OGGVORBIS = 14, WAV = 20 }
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
 
     public sealed class AudioClip : Object
@@ -233,7 +233,7 @@ namespace UnityEngine.Profiling
         // A loaded clip is held as 32-bit float samples.
         public static long GetRuntimeMemorySizeLong(Object o) =>
             o is AudioClip clip ? (long)clip.samples * clip.channels * 4L : 0L;
-        public static long GetTotalAllocatedMemoryLong() => GC.GetGCMemoryInfo().HeapSizeBytes;
+        public static long GetTotalAllocatedMemoryLong() => Environment.WorkingSet;
         public static long GetMonoUsedSizeLong() => GC.GetTotalMemory(false);
     }
 }

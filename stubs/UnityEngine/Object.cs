@@ -275,7 +275,7 @@ namespace UnityEngine
         internal static readonly List<Object> pendingDestroy = new List<Object>();
         internal static readonly List<KeyValuePair<MonoBehaviour, IEnumerator>> coroutines =
             new List<KeyValuePair<MonoBehaviour, IEnumerator>>();
-        static readonly Dictionary<string, MethodInfo> methods = new Dictionary<string, MethodInfo>();
+        static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
 
         // One frame: time, FixedUpdate, physics, Update, coroutines, then the deferred destroys.
         public static void Frame()
@@ -324,7 +324,7 @@ namespace UnityEngine
                 if (c.awoken) return;
                 c.awoken = true;
             }
-            string key = c.GetType().FullName + "." + method;
+            (Type, string) key = (c.GetType(), method);
             if (!methods.TryGetValue(key, out MethodInfo mi))
             {
                 for (Type t = c.GetType(); mi == null && t != typeof(Component); t = t.BaseType)

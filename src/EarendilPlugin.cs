@@ -180,6 +180,7 @@ namespace EarendilShip
             public Dictionary<string, Color> colorTargets = new Dictionary<string, Color>();
             public Dictionary<string, float> floats = new Dictionary<string, float>();
             public Dictionary<string, float> floatTargets = new Dictionary<string, float>();
+            public bool emissionWasOn;
         }
 
         class ShipEffects
@@ -411,7 +412,10 @@ namespace EarendilShip
         void Update()
         {
             // Read every frame, so switching logging on or off applies to the next calls.
+            // Switching it on starts a new window, so the first report covers only logged time.
+            bool wasEnabled = perfEnabled;
             perfEnabled = LogPerformance.Value;
+            if (perfEnabled && !wasEnabled) ResetPerfWindow();
             long perfStart = PerfBegin();
             try
             {
@@ -1276,6 +1280,7 @@ namespace EarendilShip
                         }
                     }
 
+                    entry.emissionWasOn = m.IsKeywordEnabled("_EMISSION");
                     m.EnableKeyword("_EMISSION");
                     fx.materials.Add(entry);
                 }
@@ -1332,6 +1337,7 @@ namespace EarendilShip
                 if (entry.mat == null) continue;
                 foreach (var kv in entry.colors) entry.mat.SetColor(kv.Key, kv.Value);
                 foreach (var kv in entry.floats) entry.mat.SetFloat(kv.Key, kv.Value);
+                if (!entry.emissionWasOn) entry.mat.DisableKeyword("_EMISSION");
             }
             fx.materials.Clear();
 
@@ -1431,7 +1437,7 @@ namespace EarendilShip
         {
             clipLoading = true;
             string uri = "file:///" + path.Replace("\\", "/");
-            UnityWebRequest req = UnityWebRequestMultimedia.GetAudioClip(uri, AudioTypeFor(path));
+            using UnityWebRequest req = UnityWebRequestMultimedia.GetAudioClip(uri, AudioTypeFor(path));
             yield return req.SendWebRequest();
 
             // Cleared before the result check, so after a failure the next flight start tries to

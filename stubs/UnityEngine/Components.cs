@@ -90,6 +90,8 @@ namespace UnityEngine
         public float GetFloat(string prop) => floats.TryGetValue(prop, out float f) ? f : 0f;
         public void SetFloat(string prop, float value) { floats[prop] = value; }
         public void EnableKeyword(string keyword) { keywords.Add(keyword); }
+        public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
+        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public class Renderer : Component

@@ -8,7 +8,7 @@ using System.Text;
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequest
+    public class UnityWebRequest : IDisposable
     {
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
@@ -46,6 +46,9 @@ namespace UnityEngine.Networking
             }
             return new AsyncOperation { isDone = true };
         }
+
+        // Releases the clip the request holds; one already handed on stays with its taker.
+        public void Dispose() { clip = null; }
 
         static string Tag(byte[] d, int at) => Encoding.ASCII.GetString(d, at, 4);
 

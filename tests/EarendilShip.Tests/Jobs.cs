@@ -439,7 +439,8 @@ namespace EarendilShip.Tests
             Assert.Equal(0, h.Count("[perf]"));
             h.Set("5. Diagnostics", "Performance log interval", 0.05f);
             h.Set("5. Diagnostics", "Log performance", true);
-            for (int i = 0; i < 2; i++)
+            // The first frame with logging on starts the window; the two after it report.
+            for (int i = 0; i < 3; i++)
             {
                 Thread.Sleep(60);
                 h.Run(1);
@@ -468,8 +469,10 @@ namespace EarendilShip.Tests
             h.Run(2);
             Assert.False(flat.isPlaying);
             Assert.Null(Host.Find<AudioSource>("EarendilAudio"));
-            h.Set("5. Diagnostics", "Performance log interval", 0f);
+            h.Set("5. Diagnostics", "Performance log interval", 0.05f);
             h.Set("5. Diagnostics", "Log performance", true);
+            h.Run(1);
+            Thread.Sleep(60);
             h.Run(1);
             Assert.Equal(1, h.Count("[perf] flying ships 0, owned-flying 0, instanced materials 0, audio sources 0"));
         }

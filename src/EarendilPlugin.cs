@@ -215,7 +215,7 @@ namespace EarendilShip
                 "Raises or drops the shield dome on the ship whose helm you hold.");
 
             MistKey = Config.Bind("1. Keys", "Mist clearing",
-                new KeyboardShortcut(KeyCode.J, new KeyCode[] { KeyCode.LeftControl }),
+                new KeyboardShortcut(KeyCode.J, KeyCode.LeftControl),
                 "Turns the ship's mist clearing on or off, from the helm. Note this shares a " +
                 "modifier with the default descend key, so descending while pressing the base key toggles it.");
 
@@ -302,15 +302,15 @@ namespace EarendilShip
             try
             {
                 var harmony = new Harmony(GUID);
-                MethodInfo cfu = AccessTools.Method(typeof(Ship), "CustomFixedUpdate");
+                MethodInfo shipTick = AccessTools.Method(typeof(Ship), "CustomFixedUpdate");
                 // Everything else hangs off this hook. Without it, no other patch is applied. Each
                 // later patch is optional and only disables its own feature.
-                if (cfu == null)
+                if (shipTick == null)
                 {
                     Log.LogError("Ship.CustomFixedUpdate not found. The mod is inactive.");
                     return;
                 }
-                harmony.Patch(cfu, postfix: new HarmonyMethod(
+                harmony.Patch(shipTick, postfix: new HarmonyMethod(
                     AccessTools.Method(typeof(EarendilPlugin), "ShipUpdatePostfix")));
                 Log.LogInfo("Patched Ship.CustomFixedUpdate for flight and effects.");
 
@@ -342,14 +342,14 @@ namespace EarendilShip
 
                 // Without this the character keeps the velocity they had on the deck while
                 // the ship under them has already moved on.
-                MethodInfo onGround = AccessTools.Method(typeof(Character), "ApplyGroundForce");
-                if (onGround == null)
+                MethodInfo groundForce = AccessTools.Method(typeof(Character), "ApplyGroundForce");
+                if (groundForce == null)
                 {
                     Log.LogWarning("Character.ApplyGroundForce not found. Steering a jump aboard will drag you off.");
                 }
                 else
                 {
-                    harmony.Patch(onGround, postfix: new HarmonyMethod(
+                    harmony.Patch(groundForce, postfix: new HarmonyMethod(
                         AccessTools.Method(typeof(EarendilPlugin), "GroundForcePostfix")));
                     Log.LogInfo("Patched Character.ApplyGroundForce to steer jumps in the ship's frame.");
                 }
